@@ -6,7 +6,6 @@ internal static class Program
     private static void Main(string[] args)
     {
         ApplicationConfiguration.Initialize();
-        Application.SetHighDpiMode(HighDpiMode.PerMonitorV2);
         var initialPath = args.FirstOrDefault(arg => !arg.StartsWith("--", StringComparison.Ordinal));
         var selfTest = args.Any(arg => arg.Equals("--self-test", StringComparison.OrdinalIgnoreCase));
         var documentSelfTest = args.Any(arg => arg.Equals("--document-self-test", StringComparison.OrdinalIgnoreCase));
@@ -94,6 +93,5 @@ internal static class ApplicationConfiguration
     {
         Application.EnableVisualStyles();
         Application.SetCompatibleTextRenderingDefault(false);
-        Application.SetHighDpiMode(HighDpiMode.PerMonitorV2);
     }
 }

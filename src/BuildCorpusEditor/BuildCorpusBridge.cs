@@ -75,11 +75,9 @@ namespace BuildCorpusEditor
                 RedirectStandardOutput = true,
                 RedirectStandardError = true,
                 UseShellExecute = false,
-                StandardInputEncoding = new System.Text.UTF8Encoding(false),
-                ArgumentList = { "cli", "send-text", "--pane-id", targetPane }
+                Arguments = string.Join(" ", new[] { "cli", "send-text", "--pane-id", targetPane }.Select(QuoteArgument))
             }) ?? throw new InvalidOperationException("Could not start wezterm CLI.");
-            process.StandardInput.Write(content ?? "");
-            process.StandardInput.Close();
+            using (var input = new StreamWriter(process.StandardInput.BaseStream, new System.Text.UTF8Encoding(false))) input.Write(content ?? "");
             var stderr = process.StandardError.ReadToEnd();
             process.WaitForExit();
             if (process.ExitCode != 0)
@@ -145,7 +143,6 @@ namespace BuildCorpusEditor
             using var dialog = new FolderBrowserDialog
             {
                 Description = "Choose a folder of Word or PowerPoint files",
-                UseDescriptionForTitle = true,
                 ShowNewFolderButton = false
             };
             return dialog.ShowDialog() == DialogResult.OK ? new { path = dialog.SelectedPath } : new { path = "" };
@@ -164,7 +161,7 @@ namespace BuildCorpusEditor
                 return new { dataUrl = "", fileName = "" };
             }
 
-            var bytes = await File.ReadAllBytesAsync(dialog.FileName);
+            var bytes = File.ReadAllBytes(dialog.FileName);
             var mime = Path.GetExtension(dialog.FileName).ToLowerInvariant() switch
             {
                 ".jpg" or ".jpeg" => "image/jpeg",
@@ -191,7 +188,7 @@ namespace BuildCorpusEditor
             var extension = Path.GetExtension(source).ToLowerInvariant();
             if (extension is ".md" or ".markdown")
             {
-                return new OpenResult(source, source, "markdown", await File.ReadAllTextAsync(source));
+                return new OpenResult(source, source, "markdown", File.ReadAllText(source));
             }
 
             if (extension is not (".docx" or ".pptx" or ".ppt"))
@@ -208,7 +205,7 @@ namespace BuildCorpusEditor
                 throw new InvalidOperationException("Build Corpus did not produce a Markdown file.");
             }
 
-            return new OpenResult(source, output, extension.TrimStart('.'), await File.ReadAllTextAsync(output));
+            return new OpenResult(source, output, extension.TrimStart('.'), File.ReadAllText(output));
         }
 
         public SaveResult Save(string path, string content)
@@ -265,7 +262,7 @@ namespace BuildCorpusEditor
                 throw new InvalidOperationException("Exported Word document did not reconvert to Markdown.");
             }
 
-            var reconvertedText = await File.ReadAllTextAsync(reconvertedMarkdown);
+            var reconvertedText = File.ReadAllText(reconvertedMarkdown);
             if (!reconvertedText.Contains("regen-mde functional edit", StringComparison.Ordinal))
             {
                 throw new InvalidOperationException("Reconverted Markdown did not contain the edit marker.");
@@ -313,7 +310,7 @@ namespace BuildCorpusEditor
                 target = Path.ChangeExtension(target, ".md");
             }
 
-            await File.WriteAllTextAsync(target, content);
+            File.WriteAllText(target, content);
             return new SaveResult(target);
         }
 
@@ -398,10 +395,10 @@ namespace BuildCorpusEditor
                     : Path.Combine(baseDir, reference.Replace('/', Path.DirectorySeparatorChar));
                 if (!File.Exists(path))
                 {
-                    return fallback;
+                    throw new FileNotFoundException("Image file not found.", path);
                 }
 
-                bytes = await File.ReadAllBytesAsync(path);
+                bytes = File.ReadAllBytes(path);
                 mime = GuessImageMime(path, bytes);
             }
 
@@ -438,7 +435,7 @@ namespace BuildCorpusEditor
             var temp = Path.Combine(sessionRoot, "export-" + Guid.NewGuid().ToString("N"));
             Directory.CreateDirectory(temp);
             var md = Path.Combine(temp, Path.GetFileNameWithoutExtension(targetPath) + ".md");
-            await File.WriteAllTextAsync(md, content);
+            File.WriteAllText(md, content);
             RunBuildCorpus(new[] { md, "--to", "word", "--out-same-dir" });
             File.Copy(Path.ChangeExtension(md, ".docx"), targetPath, overwrite: true);
             return targetPath;
@@ -454,11 +451,7 @@ namespace BuildCorpusEditor
                 RedirectStandardError = true,
                 UseShellExecute = false
             };
-            info.ArgumentList.Add(Path.Combine(root, "bin", "build-corpus.js"));
-            foreach (var arg in args)
-            {
-                info.ArgumentList.Add(arg);
-            }
+            info.Arguments = string.Join(" ", new[] { Path.Combine(root, "bin", "build-corpus.js") }.Concat(args).Select(QuoteArgument));
 
             info.Environment["PYTHONPATH"] = Path.Combine(root, "src");
             using var process = Process.Start(info) ?? throw new InvalidOperationException("Could not start build-corpus.");
@@ -478,6 +471,13 @@ namespace BuildCorpusEditor
             }
 
             return JsonDocument.Parse(stdout[start..(end + 1)]);
+        }
+
+        // Quotes one argument so that the child process reads it back whole (spaces, quotes, trailing backslashes).
+        private static string QuoteArgument(string arg)
+        {
+            var escaped = System.Text.RegularExpressions.Regex.Replace(arg, @"(\\*)""", "$1$1\\\"");
+            return "\"" + System.Text.RegularExpressions.Regex.Replace(escaped, @"(\\+)$", "$1$1") + "\"";
         }
 
         private static string RequirePath(string? path)

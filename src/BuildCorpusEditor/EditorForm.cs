@@ -245,7 +245,7 @@ internal sealed class EditorForm : System.Windows.Forms.Form
     private async Task AssertNonBlankScreenshotAsync()
     {
         LogSmoke("capturing screenshot");
-        await using var stream = new MemoryStream();
+        using var stream = new MemoryStream();
         var captureTask = webView.CoreWebView2.CapturePreviewAsync(CoreWebView2CapturePreviewImageFormat.Png, stream);
         // CapturePreviewAsync is raced against 5 s. The off-screen, transparent window can stall
         // the capture. In that case DrawToBitmap is tried, and if that throws, a DOM-based paint
