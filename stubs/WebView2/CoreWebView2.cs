@@ -129,6 +129,7 @@ public sealed class CoreWebView2
         var core = new CoreWebView2(host, browser, profile);
         await Task.Run(core.ConnectAsync);
         await core.SendAsync("Page.enable");
+        await core.SendAsync("Runtime.enable");
         await core.SendAsync("Runtime.addBinding", new { name = "__webview2Post" });
         await core.SendAsync("Page.addScriptToEvaluateOnNewDocument", new { source = Bridge });
         core.Resize(width, height);
