@@ -12,7 +12,7 @@ public class WebView2 : Control
 
     public WebView2()
     {
-        SetStyle(ControlStyles.Selectable | ControlStyles.OptimizedDoubleBuffer | ControlStyles.AllPaintingInWmPaint, true);
+        SetStyle(ControlStyles.Selectable, true);
     }
 
     public CoreWebView2 CoreWebView2 { get; private set; } = null!;
@@ -33,7 +33,7 @@ public class WebView2 : Control
     protected override void OnPaint(PaintEventArgs e)
     {
         e.Graphics.Clear(BackColor);
-        if (frame is not null) e.Graphics.DrawImageUnscaled(frame, 0, 0);
+        if (frame is not null) e.Graphics.DrawImage(frame, 0, 0, frame.Width, frame.Height);
     }
 
     protected override void OnResize(EventArgs e)
