@@ -134,6 +134,15 @@ public sealed class BridgeTests : IDisposable
         Assert.Equal(Path.Combine(outDir, "reconverted"), Path.GetDirectoryName(result.ReconvertedMarkdown));
     }
 
+    [Fact]
+    public void Exe_smoke_ui_drives_every_control_of_the_editor_page()
+    {
+        var run = StandIns.RunExe("--smoke-ui", Write("smoke note.md", "# Smoke note\n\nBody.\n"));
+        var log = File.ReadAllText(Path.Combine(Path.GetTempPath(), "regen-mde-smoke.log"));
+        Assert.True(run.ExitCode == 0, log);
+        Assert.EndsWith("smoke passed", log.TrimEnd());
+    }
+
     private string Write(string name, string text)
     {
         var path = Path.Combine(dir, name);
