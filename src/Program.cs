@@ -6,7 +6,8 @@ internal static class Program
     private static void Main(string[] args)
     {
         ApplicationConfiguration.Initialize();
-        var initialPath = args.FirstOrDefault(arg => !arg.StartsWith("--", StringComparison.Ordinal));
+        var initialPath = args.Where((arg, i) => !arg.StartsWith("--", StringComparison.Ordinal)
+            && (i == 0 || !(args[i - 1].ToLowerInvariant() is "--out" or "--pane-id"))).FirstOrDefault();
         var selfTest = args.Any(arg => arg.Equals("--self-test", StringComparison.OrdinalIgnoreCase));
         var documentSelfTest = args.Any(arg => arg.Equals("--document-self-test", StringComparison.OrdinalIgnoreCase));
         var smokeUi = args.Any(arg => arg.Equals("--smoke-ui", StringComparison.OrdinalIgnoreCase));

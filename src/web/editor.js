@@ -301,6 +301,7 @@ function insertMarkdown(text) {
     code.dispatch({ changes: { from, to, insert: text }, selection: { anchor: from + text.length } });
   } else {
     rich.chain().focus().insertContent(text, { contentType: "markdown" }).run();
+    rich.commands.setTextSelection(rich.state.selection.to);
   }
 }
 

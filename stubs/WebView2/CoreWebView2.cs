@@ -126,6 +126,8 @@ public sealed class CoreWebView2
         browser.ErrorDataReceived += (_, _) => { };
         browser.BeginOutputReadLine();
         browser.BeginErrorReadLine();
+        // Also ends Chromium when the app is killed without running its exit handlers.
+        Process.Start(new ProcessStartInfo("/bin/sh", $"-c \"while kill -0 {Process.GetCurrentProcess().Id} && kill -0 {browser.Id}; do sleep 1; done 2>/dev/null; kill {browser.Id} 2>/dev/null; sleep 1; rm -rf '{profile}'\"") { UseShellExecute = false })?.Dispose();
         var core = new CoreWebView2(host, browser, profile);
         await Task.Run(core.ConnectAsync);
         await core.SendAsync("Page.enable");
@@ -328,7 +330,7 @@ public sealed class CoreWebView2
 
     private bool Prompt(string message, ref string text)
     {
-        using var dialog = new Form { Text = host.FindForm()?.Text ?? "", Width = 420, Height = 160, FormBorderStyle = FormBorderStyle.FixedDialog, StartPosition = FormStartPosition.CenterParent, MinimizeBox = false, MaximizeBox = false };
+        using var dialog = new Form { Text = host.FindForm()?.Text ?? "", Width = 420, Height = 140, FormBorderStyle = FormBorderStyle.FixedDialog, StartPosition = FormStartPosition.CenterParent, MinimizeBox = false, MaximizeBox = false };
         var input = new TextBox { Text = text, Left = 12, Top = 36, Width = 380 };
         var ok = new Button { Text = "OK", DialogResult = DialogResult.OK, Left = 236, Top = 72 };
         var cancel = new Button { Text = "Cancel", DialogResult = DialogResult.Cancel, Left = 317, Top = 72 };

@@ -13,6 +13,7 @@ public class WebView2 : Control
     public WebView2()
     {
         SetStyle(ControlStyles.Selectable, true);
+        AllowDrop = true;
     }
 
     public CoreWebView2 CoreWebView2 { get; private set; } = null!;
@@ -68,6 +69,23 @@ public class WebView2 : Control
         if (!char.IsControl(e.KeyChar) || e.KeyChar == '\r')
         {
             _ = CoreWebView2?.SendAsync("Input.dispatchKeyEvent", new { type = "char", text = e.KeyChar.ToString() });
+        }
+    }
+
+    protected override void OnDragEnter(DragEventArgs e)
+    {
+        e.Effect = e.Data.GetDataPresent(DataFormats.FileDrop) ? DragDropEffects.Copy : DragDropEffects.None;
+    }
+
+    // Files dropped on the control are dropped on the page, as WebView2 does.
+    protected override void OnDragDrop(DragEventArgs e)
+    {
+        if (e.Data.GetData(DataFormats.FileDrop) is not string[] files) return;
+        var point = PointToClient(new Point(e.X, e.Y));
+        var data = new { items = Array.Empty<object>(), files, dragOperationsMask = 1 };
+        foreach (var type in new[] { "dragEnter", "dragOver", "drop" })
+        {
+            _ = CoreWebView2?.SendAsync("Input.dispatchDragEvent", new { type, x = point.X, y = point.Y, data });
         }
     }
 

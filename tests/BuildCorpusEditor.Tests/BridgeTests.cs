@@ -114,6 +114,7 @@ public sealed class BridgeTests : IDisposable
     {
         Assert.Equal(0, StandIns.RunExe("--self-test", Write("ok.md", "# Fine\n")).ExitCode);
         Assert.Equal(1, StandIns.RunExe("--self-test", Path.Combine(dir, "missing.md")).ExitCode);
+        Assert.Equal(0, StandIns.RunExe("--self-test", "--pane-id", "7").ExitCode);
     }
 
     [Fact]
