@@ -34,7 +34,7 @@ function bridge(method, params = {}) {
   });
 }
 
-const state = { markdown: "", doc: null, saved: "", exported: "", outputs: [], large: false, mode: "markdown", active: "rich", findings: [], compose: null };
+const state = { markdown: "", doc: null, saved: "", exported: "", outputs: [], large: false, mode: "markdown", active: "rich", compose: null };
 
 function el(tag, props = {}, ...children) {
   const node = Object.assign(document.createElement(tag), props);
@@ -285,7 +285,6 @@ function runCheck() {
 }
 
 function showFindings(findings) {
-  state.findings = findings;
   health.replaceChildren(...(findings.length ? findings : ["No findings"]).map((text) => el("li", { textContent: text })));
 }
 
@@ -295,8 +294,11 @@ function history(codeCommand, richCommand) {
   else rich.commands[richCommand]();
 }
 
+// A large document has no rich editor, so its edits go to the source.
+const sourceInUse = () => state.active === "code" || state.large;
+
 function insertMarkdown(text) {
-  if (state.active === "code" || state.large) {
+  if (sourceInUse()) {
     const { from, to } = code.state.selection.main;
     code.dispatch({ changes: { from, to, insert: text }, selection: { anchor: from + text.length } });
   } else {
@@ -306,7 +308,7 @@ function insertMarkdown(text) {
 }
 
 function selectedText() {
-  if (state.active === "code" || state.large) {
+  if (sourceInUse()) {
     const { from, to } = code.state.selection.main;
     return code.state.sliceDoc(from, to);
   }
