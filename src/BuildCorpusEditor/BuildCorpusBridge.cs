@@ -198,7 +198,7 @@ namespace BuildCorpusEditor
 
             var outputDir = Path.Combine(sessionRoot, Path.GetFileNameWithoutExtension(source) + "-" + Guid.NewGuid().ToString("N")[..8]);
             Directory.CreateDirectory(outputDir);
-            var result = RunBuildCorpus(new[] { source, "--out", outputDir });
+            using var result = RunBuildCorpus(new[] { source, "--out", outputDir });
             var output = result.RootElement.GetProperty("outputs")[0].GetString();
             if (string.IsNullOrWhiteSpace(output) || !File.Exists(output))
             {
@@ -255,7 +255,7 @@ namespace BuildCorpusEditor
 
             var reconvertedDir = Path.Combine(destination, "reconverted");
             Directory.CreateDirectory(reconvertedDir);
-            var result = RunBuildCorpus(new[] { exportedWord, "--out", reconvertedDir });
+            using var result = RunBuildCorpus(new[] { exportedWord, "--out", reconvertedDir });
             var reconvertedMarkdown = result.RootElement.GetProperty("outputs")[0].GetString();
             if (string.IsNullOrWhiteSpace(reconvertedMarkdown) || !File.Exists(reconvertedMarkdown))
             {
@@ -323,7 +323,7 @@ namespace BuildCorpusEditor
                 args.Add("--move-sources");
             }
 
-            var result = RunBuildCorpus(args.ToArray());
+            using var result = RunBuildCorpus(args.ToArray());
             var outputs = result.RootElement.GetProperty("outputs").EnumerateArray()
                 .Select(item => item.GetString() ?? "")
                 .Where(item => !string.IsNullOrWhiteSpace(item))
@@ -436,7 +436,7 @@ namespace BuildCorpusEditor
             Directory.CreateDirectory(temp);
             var md = Path.Combine(temp, Path.GetFileNameWithoutExtension(targetPath) + ".md");
             File.WriteAllText(md, content);
-            RunBuildCorpus(new[] { md, "--to", "word", "--out-same-dir" });
+            RunBuildCorpus(new[] { md, "--to", "word", "--out-same-dir" }).Dispose();
             File.Copy(Path.ChangeExtension(md, ".docx"), targetPath, overwrite: true);
             return targetPath;
         }
@@ -455,8 +455,9 @@ namespace BuildCorpusEditor
 
             info.Environment["PYTHONPATH"] = Path.Combine(root, "src");
             using var process = Process.Start(info) ?? throw new InvalidOperationException("Could not start build-corpus.");
+            var stderrReading = process.StandardError.ReadToEndAsync();
             var stdout = process.StandardOutput.ReadToEnd();
-            var stderr = process.StandardError.ReadToEnd();
+            var stderr = stderrReading.Result;
             process.WaitForExit();
             if (process.ExitCode != 0)
             {

@@ -654,7 +654,7 @@ internal sealed class EditorForm : System.Windows.Forms.Form
   const marker = "Markdown editable smoke marker";
   const edited = window.__REGEN_MDEDITOR_SMOKE_API.appendRichText(marker);
   if (!edited.includes(marker)) throw new Error("Markdown edit did not update Markdown state.");
-  const filler = Array.from({ length: 140 }, (_, index) => `Markdown scroll smoke line ${index + 1}`).join("\\n\\n");
+  const filler = Array.from({ length: 140 }, (_, index) => `Markdown scroll smoke line ${index + 1}`).join("\n\n");
   window.__REGEN_MDEDITOR_SMOKE_API.appendRichText(filler);
   return "markdown edit inserted";
 })()
