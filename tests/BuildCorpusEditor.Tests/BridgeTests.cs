@@ -65,12 +65,13 @@ public sealed class BridgeTests : IDisposable
         Assert.True(File.Exists(Path.Combine(dir, "c.txt")));
 
         // A converter that writes much diagnostic text to its error stream still answers.
-        var standIn = Path.Combine(Environment.GetEnvironmentVariable("BUILD_CORPUS_ROOT")!, "bin", "build-corpus.js");
+        var standInRoot = Environment.GetEnvironmentVariable("BUILD_CORPUS_ROOT")!;
+        var standIn = Path.Combine(standInRoot, "bin", "build-corpus.js");
         var noisyRoot = Directory.CreateDirectory(Path.Combine(dir, "noisy", "bin")).Parent!.FullName;
         File.WriteAllText(Path.Combine(noisyRoot, "bin", "build-corpus.js"), $"process.stderr.write(\"diagnostic\\n\".repeat(100000));\nrequire({JsonSerializer.Serialize(standIn)});\n");
         Environment.SetEnvironmentVariable("BUILD_CORPUS_ROOT", noisyRoot);
         var noisy = new BuildCorpusBridge(null);
-        Environment.SetEnvironmentVariable("BUILD_CORPUS_ROOT", Path.GetDirectoryName(Path.GetDirectoryName(standIn)));
+        Environment.SetEnvironmentVariable("BUILD_CORPUS_ROOT", standInRoot);
         var converting = Task.Run(() => noisy.ConvertBatch(MakePptx(Path.Combine(dir, "noisy", "d.pptx")), moveSources: false));
         Assert.True(converting.Wait(TimeSpan.FromSeconds(60)), "The conversion hung.");
         Assert.Equal(new[] { Path.Combine(dir, "noisy", "d.md") }, converting.Result.Outputs);
