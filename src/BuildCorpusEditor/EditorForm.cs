@@ -830,9 +830,9 @@ internal sealed class EditorForm : System.Windows.Forms.Form
             LogSmoke($"control {name}: {TrimForLog(value)}");
             return value;
         }
-        catch (Exception control)
+        catch (Exception err)
         {
-            throw new InvalidOperationException($"Control step failed ({name}): {control.Message}", control);
+            throw new InvalidOperationException($"Control step failed ({name}): {err.Message}", err);
         }
     }
 
