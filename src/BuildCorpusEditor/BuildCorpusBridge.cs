@@ -360,7 +360,7 @@ namespace BuildCorpusEditor
 
                 try
                 {
-                    output.Append(await InlineOneImageAsync(http, baseDir, alt, reference, match.Value));
+                    output.Append(await InlineOneImageAsync(http, baseDir, alt, reference));
                     converted++;
                 }
                 catch (Exception ex)
@@ -375,7 +375,7 @@ namespace BuildCorpusEditor
             return new InlineImagesResult(output.ToString(), converted, skipped.ToArray());
         }
 
-        private static async Task<string> InlineOneImageAsync(HttpClient http, string baseDir, string alt, string reference, string fallback)
+        private static async Task<string> InlineOneImageAsync(HttpClient http, string baseDir, string alt, string reference)
         {
             byte[] bytes;
             string mime;
